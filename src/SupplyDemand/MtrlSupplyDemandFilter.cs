@@ -7,6 +7,7 @@ using Kingdee.BOS.Core.Report;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Report.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.SqlBuilder;
