@@ -18,21 +18,6 @@ namespace PlanningReports.Tests
     /// </summary>
     public class ReportJobTests : Scenario
     {
-        /// <summary>
-        /// Two on-hand stock rows, INV1 with two reservations under it and INV2 with one; link 5
-        /// reserves both stocks.
-        /// </summary>
-        protected void SeedReserves()
-        {
-            Sql("INSERT INTO PLN_InvReserveAnalyzeRpt VALUES ('即时库存', 'INV1', NULL, 'M-001', NULL, NULL, NULL, NULL, NULL, NULL, NULL),"
-                + " ('', 'INV1', 5, 'M-001', '销售订单', 'SO001', 1, 'SAL_SaleOrder', 7, 'SAL_SaleOrder', 'SO002'),"
-                + " ('', 'INV1', 6, 'M-001', '手工锁库', NULL, NULL, 'STK_Inventory', NULL, NULL, NULL),"
-                + " ('即时库存', 'INV2', NULL, 'M-002', NULL, NULL, NULL, NULL, NULL, NULL, NULL),"
-                + " ('', 'INV2', 5, 'M-002', '销售订单', 'SO001', 2, 'SAL_SaleOrder', 7, NULL, NULL)");
-            Sql("INSERT INTO T_PLN_RESERVELINK VALUES (5, 51, 'SAL_SaleOrder', 'STK_Inventory', 'INV1'), (5, 52, 'SAL_SaleOrder', 'STK_Inventory', 'INV2'),"
-                + " (6, 61, 'STK_Inventory', 'STK_Inventory', 'INV1')");
-        }
-
         [Fact]
         public void R1_InventoryReserveReportColoursOnHandRowsBlueAndAllowsMultiSelect()
         {
