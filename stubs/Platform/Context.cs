@@ -82,12 +82,9 @@ namespace Kingdee.BOS
         public LocaleValue(string value, int lcid)
         {
             this.Value = value;
-            this.LCID = lcid;
         }
 
         public string Value { get; private set; }
-
-        public int LCID { get; private set; }
 
         public override string ToString()
         {
@@ -202,11 +199,6 @@ namespace Kingdee.BOS.Orm.DataEntity
             {
                 this.values[name] = value;
             }
-        }
-
-        public bool Contains(string name)
-        {
-            return this.values.ContainsKey(name);
         }
     }
 

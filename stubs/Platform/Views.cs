@@ -284,15 +284,6 @@ namespace StandIn
             return report;
         }
 
-        /// <summary>
-        /// Opens a form that this form showed, with the parameters it was shown with.
-        /// </summary>
-        public FormView Open(DynamicFormShowParameter parameter)
-        {
-            SysReportShowParameter report = parameter as SysReportShowParameter;
-            return this.Open(parameter.FormId, parameter.CustomParams.ToDictionary(p => p.Key, p => (object)p.Value), null, report == null || report.IsShowFilter);
-        }
-
         public void ShowForm(DynamicFormShowParameter parameter)
         {
             this.ShowForm(parameter, null);
