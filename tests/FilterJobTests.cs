@@ -117,7 +117,7 @@ namespace PlanningReports.Tests
         {
             FilterView filter = OpenFilter(reportId);
             filter.OpenPicker("FMrpBillNo");
-            ShownForm list = filter.Shown.Single(s => s.Parameter.FormId == "PLN_MRPCALCBILL");
+            ShownForm list = Assert.Single(filter.Shown);
             ListSelectedRowCollection rows = list.ListRows();
             Assert.Equal(new[] { "c-11", "c-12", "c-mps" }, rows.Select(r => r.PrimaryKeyValue).OrderBy(k => k));
 
@@ -169,7 +169,10 @@ namespace PlanningReports.Tests
             Assert.Contains("FMulOrgId", filter.LockedFields);
 
             var picker = filter.OpenPicker("FMulOrgId");
-            var typed = filter.TypeNumber("FMulOrgId", "101");
+            var typed = filter.TypeNumber("FMulOrgId", "S102");
+            Assert.Equal(100L, ((DynamicObjectCollection)filter.Model.GetValue("FMulOrgId")).Single()["MulOrgId_Id"]);
+            filter.TypeNumber("FMulOrgId", "B101");
+            Assert.Equal(101L, ((DynamicObjectCollection)filter.Model.GetValue("FMulOrgId")).Single()["MulOrgId_Id"]);
             filter.SetValue("FMulOrgId", new[] { 100L, 101L });
             var material = filter.OpenPicker("FMaterialBegin");
             var typedMaterial = filter.TypeNumber("FMaterialEnd", "M-001");
@@ -264,12 +267,12 @@ namespace PlanningReports.Tests
         [Fact]
         public void F14_WriteOffFilterListsTheQueryOrganisationsUncancelledBills()
         {
-            Sql("INSERT INTO SAL_SaleOrder VALUES (1, 11, 'SO001', 100, 'C', 'A'), (2, 21, 'SO002', 100, 'Z', 'A'), (3, 31, 'SO003', 100, 'C', 'B')");
+            Sql("INSERT INTO SAL_SaleOrder VALUES (1, 11, 'SO001', 100, 'C', 'A'), (2, 21, 'SO002', 100, 'Z', 'A'), (3, 31, 'SO003', 100, 'C', 'B'), (4, 41, 'SO004', 101, 'C', 'A')");
             FilterView filter = OpenFilter("PLN_WriteOffResultRpt");
             Assert.Equal(100L, filter.Model.GetValue("FOrgId"));
 
             filter.OpenPicker("FSoNoBegin");
-            ShownForm list = filter.Shown.Single(s => s.Parameter.FormId == "SAL_SaleOrder");
+            ShownForm list = Assert.Single(filter.Shown);
             ListSelectedRowCollection rows = list.ListRows();
             Assert.Equal(100L, ((ListSelBillShowParameter)list.Parameter).UseOrgId);
             Assert.Equal(new[] { "SO001" }, rows.Select(r => r.BillNo));

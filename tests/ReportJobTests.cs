@@ -138,7 +138,7 @@ namespace PlanningReports.Tests
             Grant("STK_Inventory");
             Sql("INSERT INTO PLN_MtrlSupplyDemandDetailRpt VALUES ('M-001', 'Bearing', '6204', 'STK_Inventory', 'INV1', 'E1', 'FEntity', 'S', 3),"
                 + " ('M-002', 'Shaft', 'S-10', 'SAL_SaleOrder', 'SO1', 'E2', 'FSaleOrderEntry', 'D', 1)");
-            var open = new Dictionary<string, object> { { "ComputeId", "c-11" }, { "IsHideMenus", "True" } };
+            var open = new Dictionary<string, object> { { "QueryConnAll", "TRUE" }, { "ComputeId", "c-11" }, { "IsHideMenus", "True" } };
 
             ReportView report = (ReportView)Console.Open("PLN_MtrlSupplyDemandDetailRpt", open, null, false);
             Assert.Single(Query("SELECT * FROM T_PLN_MTRLDSDATA WHERE FCOMPUTEID = 'c-11'"));
@@ -156,6 +156,8 @@ namespace PlanningReports.Tests
             Assert.Equal(("SO1", "FSaleOrderEntry", true), (option.BillInfos.Single().BillInfo.InterID, option.BillInfos.Single().DstControlEntity, option.BillInfos.Single().IsDemand));
             query.Return(null);
             Assert.False(report.Session.ContainsKey("FormInputParam"));
+            report.DoOperation("MrpReserveQuery");
+            Assert.Equal("MRP000011", report.Shown.Last().Parameter.CustomParams["MrpBillNo"]);
         }
 
         [Fact]

@@ -105,14 +105,30 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The rows the list shows: its form's table under its filter.
+        /// The bill's main organisation column of each bill form.
+        /// </summary>
+        private static readonly Dictionary<string, string> MainOrgColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "SAL_SaleOrder", "FSALEORGID" }, { "PLN_FORECAST", "FFOREORGID" }
+        };
+
+        /// <summary>
+        /// The rows the list shows: its form's table under its filter; a bill list shown with a
+        /// UseOrgId lists only that organisation's bills.
         /// </summary>
         public ListSelectedRowCollection ListRows()
         {
             ListShowParameter list = (ListShowParameter)this.Parameter;
             string filter = string.IsNullOrWhiteSpace(list.ListFilterParameter.Filter) ? "1=1" : list.ListFilterParameter.Filter;
+            List<SqlParam> parameters = new List<SqlParam>(list.SqlParams);
+            ListSelBillShowParameter bills = list as ListSelBillShowParameter;
+            if (bills != null && bills.UseOrgId > 0)
+            {
+                filter = "(" + filter + ") AND " + MainOrgColumns[list.FormId] + " = @UseOrgId";
+                parameters.Add(new SqlParam("@UseOrgId", KDDbType.Int64, bills.UseOrgId));
+            }
             ListSelectedRowCollection rows = new ListSelectedRowCollection();
-            foreach (DynamicObject row in Database.Query(this.Owner.Context, "SELECT * FROM " + list.FormId + " WHERE " + filter, list.SqlParams.ToArray()))
+            foreach (DynamicObject row in Database.Query(this.Owner.Context, "SELECT * FROM " + list.FormId + " WHERE " + filter, parameters.ToArray()))
             {
                 rows.Add(new ListSelectedRow { PrimaryKeyValue = Convert.ToString(row["FID"]), EntryPrimaryKeyValue = Convert.ToString(row["FENTRYID"]), BillNo = Convert.ToString(row["FBILLNO"]) });
             }
@@ -411,13 +427,26 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The user types a number into a base-data field; the lookup's filters are returned.
+        /// The user types a number into a base-data field; the lookup's filters are returned. A
+        /// multi-select organisation field takes the organisation of that FNUMBER under the
+        /// plug-in's filter, or stays as it was; other fields keep the typed text.
         /// </summary>
         public BeforeSetItemValueByNumberArgs TypeNumber(string key, string number)
         {
             BeforeSetItemValueByNumberArgs e = new BeforeSetItemValueByNumberArgs { BaseDataFieldKey = key };
             this.PlugIn.BeforeSetItemValueByNumber(e);
-            this.Model.SetValue(key, number);
+            object value = number;
+            if (this.Model.IsMultiSelect(key))
+            {
+                string filter = string.IsNullOrWhiteSpace(e.Filter) ? "1=1" : e.Filter;
+                value = Database.Query(this.Context, "SELECT FORGID FROM ORG_Organizations WHERE FNUMBER = @Number AND (" + filter + ")",
+                    new SqlParam("@Number", KDDbType.String, number)).FirstOrDefault()?["FORGID"];
+                if (value == null)
+                {
+                    return e;
+                }
+            }
+            this.Model.SetValue(key, value);
             this.RuleContainer.Raise(RaiseEventType.AfterSetItemValueByNumber, key);
             return e;
         }
@@ -428,7 +457,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The user opens a field's picker; its list is shown unless the plug-in cancels it.
+        /// The user opens a field's picker; its list is shown unless the plug-in cancels it or
+        /// showed a list of its own.
         /// </summary>
         public BeforeF7SelectEventArgs OpenPicker(string key)
         {
@@ -436,8 +466,9 @@ namespace StandIn
             this.PlugIn.AuthPermissionBeforeF7Select(auth);
             ListShowParameter list = new ListShowParameter { IsIsolationOrg = auth.IsIsolationOrg, MultiSelect = this.Model.IsMultiSelect(key), IsLookUp = true, ParentPageId = this.PageId };
             BeforeF7SelectEventArgs e = new BeforeF7SelectEventArgs(key, list);
+            int shown = this.Shown.Count;
             this.PlugIn.BeforeF7Select(e);
-            if (!e.Cancel)
+            if (!e.Cancel && this.Shown.Count == shown)
             {
                 list.IsShowUsed = e.IsShowUsed;
                 this.ShowForm(list);
@@ -503,7 +534,7 @@ namespace StandIn
 
         /// <summary>
         /// Shows the report's rows with the filter's values; the filter's MRP bill number is the
-        /// FMrpBillNo title.
+        /// FMrpBillNo title, or, opened with a ComputeId and no filter, that run's bill number.
         /// </summary>
         public void Bind(FilterParameter filter)
         {
@@ -511,9 +542,15 @@ namespace StandIn
             this.ReportModel.FilterParameter = filter;
             this.ReportModel.DataSource = Database.Table(this.Context, "SELECT * FROM " + this.Entry.Id);
             this.ReportModel.ReportTitles = new List<ReportTitle>();
-            if (filter != null && filter.CustomFilter["MrpBillNo"] != null)
+            object billNo = filter?.CustomFilter["MrpBillNo"];
+            if (filter == null && this.OpenParameter.GetCustomParameter("ComputeId") != null)
             {
-                this.ReportModel.ReportTitles.Add(new ReportTitle("FMrpBillNo", Convert.ToString(filter.CustomFilter["MrpBillNo"])));
+                billNo = Database.Query(this.Context, "SELECT FBILLNO FROM PLN_MRPCALCBILL WHERE FID = @ComputeId",
+                    new SqlParam("@ComputeId", KDDbType.String, Convert.ToString(this.OpenParameter.GetCustomParameter("ComputeId")))).FirstOrDefault()?["FBILLNO"];
+            }
+            if (billNo != null)
+            {
+                this.ReportModel.ReportTitles.Add(new ReportTitle("FMrpBillNo", Convert.ToString(billNo)));
             }
             this.Model.CurrentRows["FList"] = this.ReportModel.DataSource.Rows.Count > 0 ? 0 : -1;
             this.PlugIn?.AfterBindData(EventArgs.Empty);
