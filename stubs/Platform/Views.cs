@@ -543,10 +543,11 @@ namespace StandIn
             this.ReportModel.DataSource = Database.Table(this.Context, "SELECT * FROM " + this.Entry.Id);
             this.ReportModel.ReportTitles = new List<ReportTitle>();
             object billNo = filter?.CustomFilter["MrpBillNo"];
-            if (filter == null && this.OpenParameter.GetCustomParameter("ComputeId") != null)
+            object computeId = this.OpenParameter.GetCustomParameter("ComputeId");
+            if (filter == null && computeId != null)
             {
                 billNo = Database.Query(this.Context, "SELECT FBILLNO FROM PLN_MRPCALCBILL WHERE FID = @ComputeId",
-                    new SqlParam("@ComputeId", KDDbType.String, Convert.ToString(this.OpenParameter.GetCustomParameter("ComputeId")))).FirstOrDefault()?["FBILLNO"];
+                    new SqlParam("@ComputeId", KDDbType.String, Convert.ToString(computeId))).FirstOrDefault()?["FBILLNO"];
             }
             if (billNo != null)
             {
