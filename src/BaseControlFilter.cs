@@ -68,9 +68,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             {
                 return;
             }
-            // The list shows only rows whose FCancelStatus is not 'B'. The caller's filter is
-            // appended after AND with no check, so an empty filter leaves a trailing AND and the
-            // caller must always pass a condition.
+            // The list shows only rows whose FCancelStatus is not 'B'. A caller's filter that is
+            // not blank is appended after AND.
             ListSelBillShowParameter parameter = new ListSelBillShowParameter()
             {
                 FormId = formId,
@@ -81,7 +80,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                 UseOrgId = orgId,
                 ListFilterParameter = new ListRegularFilterParameter()
                 {  
-                    Filter = string.Format(" FCancelStatus != '{0}' AND {1} ", 'B', filter),
+                    Filter = string.Format(" FCancelStatus != '{0}' {1} ", 'B', string.IsNullOrWhiteSpace(filter) ? string.Empty : "AND " + filter),
                     OrderBy = " FBILLNO ASC "
                 }
             };
@@ -436,8 +435,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         {
             string strFilter = string.Empty;
             List<long> orgIds = new List<long>();
-            // Parts that are not numbers are skipped. If none are valid, the result is "IN()",
-            // which is invalid SQL.
+            // Parts that are not numbers are skipped. If none are valid, GetInFilter gives a
+            // filter that matches nothing.
             foreach (string stkOrgId in strOrgId.Split(new char[] { ',' }))
             {
                 long orgId;
@@ -446,7 +445,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                     orgIds.Add(orgId);
                 }
             }
-            strFilter = string.Format(" FUSEORGID IN({0}) ", string.Join<long>(",", orgIds));
+            strFilter = string.Format(" {0} ", GetInFilter("FUSEORGID", orgIds));
             return strFilter;
         }
         /// <summary>

@@ -69,7 +69,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                 }
             }
             // 再从头找到当前行, 向下找没找到的情况下
-            if (!retVal && currRow > 1)
+            if (!retVal && currRow > 0)
             {
                 for (int i = 0; i < currRow; i++)
                 {

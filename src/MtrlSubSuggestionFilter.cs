@@ -31,9 +31,9 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         public override void OnInitialize(InitializeEventArgs e)
         {
             base.OnInitialize(e);
-            // A click on the bill head runs SetComputeId when FMrpBillNo is among the rule's
-            // fields, so the stored compute id follows the chosen bill number.
-            this.View.RuleContainer.AddPluginRule("FBillHead", Kingdee.BOS.Core.DependencyRules.RaiseEventType.Click, new Action<Kingdee.BOS.Core.DependencyRules.BOSActionExecuteContext>(this.SetComputeId), new string[]
+            // Every change of FMrpBillNo runs SetComputeId, so the stored compute id follows the
+            // chosen bill number.
+            this.View.RuleContainer.AddPluginRule("FBillHead", Kingdee.BOS.Core.DependencyRules.RaiseEventType.ValueChanged, new Action<Kingdee.BOS.Core.DependencyRules.BOSActionExecuteContext>(this.SetComputeId), new string[]
             {
                 "FMrpBillNo"
             });
@@ -81,7 +81,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             switch (fieldKey)
             {
                 case "FForeBill":
-                case "FEndForeDate":
+                case "FEndForeBill":
                     ShowBills(e.FieldKey, "FFOREORGID", "PLN_FORECAST");
                     break;
                 case "FSaleBillNo":

@@ -130,8 +130,8 @@ namespace PlanningReports.Tests
         [Theory]
         [InlineData("PLN_MRPCalSummaryRpt", "value", "0")]
         [InlineData("PLN_MtrlSupplyDemandDetailRpt", "value", "0")]
-        [InlineData("PLN_MtrlSupplyDemandRpt", "click", "0")]
-        [InlineData("PLN_MtrlSubSuggestionRpt", "click", null)]
+        [InlineData("PLN_MtrlSupplyDemandRpt", "value", "0")]
+        [InlineData("PLN_MtrlSubSuggestionRpt", "value", null)]
         [InlineData("PLN_MtrlSupplyDemandExpRpt", "typed", null)]
         public void F7_BillNumberKeepsTheComputeIdInStep(string reportId, string action, string mpsStrategy)
         {
@@ -144,10 +144,6 @@ namespace PlanningReports.Tests
                     return;
                 }
                 filter.SetValue("FMrpBillNo", billNo);
-                if (action == "click")
-                {
-                    filter.ClickField("FMrpBillNo");
-                }
             };
 
             enter("MPS000001");

@@ -109,11 +109,11 @@ namespace PlanningReports.Tests
             Sql("INSERT INTO PLN_FORECAST VALUES (1, 11, 'FO001', 100, 'C', 'A'), (2, 21, 'FO002', 102, 'C', 'A')");
             FilterView filter = OpenFilter("PLN_MtrlSubSuggestionRpt");
 
-            filter.OpenPicker("FForeBill");
+            filter.OpenPicker("FEndForeBill");
             ShownForm list = filter.Shown.Single(s => s.Parameter.FormId == "PLN_FORECAST");
             Assert.Equal(new[] { "FO001", "FO002" }, list.ListRows().Select(r => r.BillNo));
             list.Return(new ListSelectedRowCollection());
-            Assert.Null(filter.Model.GetValue("FForeBill"));
+            Assert.Null(filter.Model.GetValue("FEndForeBill"));
         }
 
         [Theory]

@@ -50,9 +50,9 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
         public override void OnInitialize(InitializeEventArgs e)
         {
             base.OnInitialize(e);
-            // A click on the bill head with FMrpBillNo involved refreshes FComputeId and the plan
-            // strategy through SetComputeId.
-            this.View.RuleContainer.AddPluginRule("FBillHead", RaiseEventType.Click, SetComputeId, new string[]
+            // Every change of FMrpBillNo refreshes FComputeId and the plan strategy through
+            // SetComputeId.
+            this.View.RuleContainer.AddPluginRule("FBillHead", RaiseEventType.ValueChanged, SetComputeId, new string[]
             {
                 "FMrpBillNo"
             });
