@@ -48,8 +48,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         public override void AfterBindData(EventArgs e)
         {
             base.AfterBindData(e);
-            List<FormatCondition> value = GetBackColorSet();
-            base.SysReportView.BillBusinessInfo.GetForm().ListFormatConditions = value;
+            List<FormatCondition> backColorSet = GetBackColorSet();
+            base.SysReportView.BillBusinessInfo.GetForm().ListFormatConditions = backColorSet;
             // Multi-select lets release and transfer work on several rows at once. Both actions
             // read the grid's current selection.
             this.View.GetControl<EntryGrid>("FList").SetCustomPropertyValue("IsListMultiSel", true);
@@ -64,10 +64,10 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             base.BarItemClick(e);
             // ToUpper makes the comparison with the uppercase keys below independent of how the
             // menu key is cased.
-            string text = e.BarItemKey.ToUpper();
-            if (text != null)
+            string barItemKey = e.BarItemKey.ToUpper();
+            if (barItemKey != null)
             {
-                switch (text)
+                switch (barItemKey)
                 {
                     case "TBRESERVERELEASE":
                         // View-only users are stopped before release, which changes data. Transfer
@@ -83,14 +83,14 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                             // Transfer data is only meaningful when the report was filtered down
                             // to stock that needs transferring, so the action is refused
                             // otherwise.
-                            bool dynamicValue = base.SysReportModel.FilterParameter.CustomFilter.GetDynamicValue("NeedTransOnly", false);
-                            if (dynamicValue)
+                            bool needTransOnly = base.SysReportModel.FilterParameter.CustomFilter.GetDynamicValue("NeedTransOnly", false);
+                            if (needTransOnly)
                             {
                                 TransApply();
                             }
                             else
                             {
-                                View.ShowMessage(ResManager.LoadKDString("请在过滤条件中勾选“仅显示需调拨的库存”！", "0151515153522000012674", SubSystemType.MFG, new object[0]));
+                                View.ShowMessage(ResManager.LoadKDString("请在过滤条件中勾选“仅显示需调拨的库存”！", "0151515153522000012674", SubSystemType.MFG));
 
                             }
                             return;
@@ -105,38 +105,38 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         public override void EntryButtonCellClick(EntryButtonCellClickEventArgs e)
         {
             base.EntryButtonCellClick(e);
-            DataRow[] array = base.SysReportModel.DataSource.Select();
+            DataRow[] rows = base.SysReportModel.DataSource.Select();
             // e.Row is 1-based and counts from the top of the whole report. Subtracting StartRow
             // maps it into the currently loaded page of the data source.
             int index = e.Row - 1 - SysReportModel.StartRow;
-            DataRow dataRow = array[index];
-            string s;
+            DataRow dataRow = rows[index];
+            string demandFormId;
             switch (e.FieldKey)
             {
                 case "FDemandBillNo":
                     {
-                        s = Convert.ToString(dataRow["FDEMANDFORMID"]);
-                        if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(s))
+                        demandFormId = Convert.ToString(dataRow["FDEMANDFORMID"]);
+                        if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(demandFormId))
                         {
                             break;
                         }
                         // A blank demand id becomes 0 instead of throwing in Convert.ToInt64.
                         long pkValue = ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(dataRow["FINTDEMANDID"])) ? 0 : Convert.ToInt64(dataRow["FINTDEMANDID"]);
-                        MFGBillUtil.ShowBillFormByPermission(View, s, pkValue);
+                        MFGBillUtil.ShowBillFormByPermission(View, demandFormId, pkValue);
                         break;
                     }
                 case "FSRCBILLNO":
                     {
-                        string text = Convert.ToString(dataRow["FSRCFORMID"]);
-                        if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(text))
+                        string srcFormId = Convert.ToString(dataRow["FSRCFORMID"]);
+                        if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(srcFormId))
                         {
                             break;
                         }
                         string srcBillNo = Convert.ToString(dataRow["FSRCBILLNO"]);
-                        string srcBillIdByNo = GetSrcBillIdByNo(text, srcBillNo);
+                        string srcBillIdByNo = GetSrcBillIdByNo(srcFormId, srcBillNo);
                         // GetSrcBillIdByNo returns "0" when the bill is not found uniquely, so the
                         // form is still opened, with id 0.
-                        MFGBillUtil.ShowBillFormByPermission(View, text, Convert.ToInt64(srcBillIdByNo));
+                        MFGBillUtil.ShowBillFormByPermission(View, srcFormId, Convert.ToInt64(srcBillIdByNo));
                         break;
                     }
             }
@@ -172,7 +172,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         /// <returns></returns>
         private List<FormatCondition> GetBackColorSet()
         {
-            List<FormatCondition> list = new List<FormatCondition>();
+            List<FormatCondition> formatConditions = new List<FormatCondition>();
             FormatCondition formatCondition = new FormatCondition();
             // Colours the whole row instead of a single cell when the supply type matches.
             formatCondition.ApplayRow = true;
@@ -181,10 +181,10 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             // The compared text is loaded through the resource manager so it matches the localized
             // supply type name shown in the report.
             formatCondition.Cellvalue1 = ResManager.LoadKDString("即时库存", "015099000012519", SubSystemType.MFG);
-            formatCondition.Condition = 0;
-            formatCondition.ForeColor = "#0000FF";
-            list.Add(formatCondition);
-            return list;
+            formatCondition.Condition = FormatConditionOperator.Equal;
+            formatCondition.ForeColor = subBackColor;
+            formatConditions.Add(formatCondition);
+            return formatConditions;
         }
 
         /// <summary>
@@ -196,105 +196,103 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             int[] selectedRows = control.GetSelectedRows();
             if (ListUtils.IsEmpty(selectedRows))
             {
-                this.View.ShowErrMessage(ResManager.LoadKDString("请选择需要释放预留的数据！", "0151515153522000019654", SubSystemType.MFG, new object[0]));
+                this.View.ShowErrMessage(ResManager.LoadKDString("请选择需要释放预留的数据！", "0151515153522000019654", SubSystemType.MFG));
                 return;
             }
-            Kingdee.BOS.Context context = base.Context;
             BusinessObject businessObject = new BusinessObject();
             businessObject.Id = base.View.BusinessInfo.GetForm().Id;
             // Release and transfer check the same function permission id. Only the message text
             // differs between them.
-            PermissionAuthResult permissionAuthResult = PermissionServiceHelper.FuncPermissionAuth(context, businessObject, "c69b26423c8a4ceeb256d3bffe6e0344");
+            PermissionAuthResult permissionAuthResult = PermissionServiceHelper.FuncPermissionAuth(base.Context, businessObject, "c69b26423c8a4ceeb256d3bffe6e0344");
             if (!permissionAuthResult.Passed)
             {
-                this.View.ShowMessage(ResManager.LoadKDString("您没有“库存预留关系查询”的“预留释放”权限！", "0151515153522000019690", SubSystemType.MFG, new object[0]));
+                this.View.ShowMessage(ResManager.LoadKDString("您没有“库存预留关系查询”的“预留释放”权限！", "0151515153522000019690", SubSystemType.MFG));
                 return;
             }
-            List<ReleaseRowInfo> list = new List<ReleaseRowInfo>();
-            DataTable dataSource = SysReportModel.DataSource;
-            DataRow[] array = dataSource.Select("1=1");
-            List<DataRow> list2 = new List<DataRow>();
+            List<ReleaseRowInfo> releaseRows = new List<ReleaseRowInfo>();
+            DataRow[] reportRows = SysReportModel.DataSource.Select("1=1");
+            List<DataRow> detailRows = new List<DataRow>();
             OperateResultCollection operateResultCollection = new OperateResultCollection();
             for (int i = 0; i < selectedRows.Count(); i++)
             {
                 // GetSelectedRows returns 1-based grid positions, so subtracting one gives the
                 // index into the data source array.
-                DataRow dataRow = array[selectedRows[i] - 1];
+                DataRow dataRow = reportRows[selectedRows[i] - 1];
                 // A row with a supply type name is an on-hand stock header. The rows after it with
                 // an empty name are its reservation details. Selecting a header collects every
                 // following detail row up to the next header or the end of the table, but not the
                 // header row itself.
                 if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(dataRow["FSUPPLYTYPENAME"])))
                 {
-                    int num = selectedRows[i];
-                    while (num < array.Count() && ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(array[num]["FSUPPLYTYPENAME"])))
+                    int nextRow = selectedRows[i];
+                    while (nextRow < reportRows.Count() && ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(reportRows[nextRow]["FSUPPLYTYPENAME"])))
                     {
-                        DataRow dataRow2 = array[num];
-                        num++;
-                        list2.Add(dataRow2);
+                        DataRow detailRow = reportRows[nextRow];
+                        nextRow++;
+                        detailRows.Add(detailRow);
                     }
                 }
                 else
                 {
                     // A detail row that is selected directly is taken on its own.
-                    list2.Add(dataRow);
+                    detailRows.Add(dataRow);
                 }
             }
             // This is reached when only headers with no detail rows beneath them were selected.
             // The method then ends without any message.
-            if (ListUtils.IsEmpty(list2))
+            if (ListUtils.IsEmpty(detailRows))
             {
                 return;
             }
             // Detail rows are grouped by "{inventory id}_{reserve link id}". The same format is
             // rebuilt from the query result further down to find each group again, so the two must
             // stay in step.
-            Dictionary<string, IGrouping<string, DataRow>> dictionary = (from x in list2
+            Dictionary<string, IGrouping<string, DataRow>> rowGroups = (from x in detailRows
                                                                          group x by string.Format("{0}_{1}", x["FINVENTORYID"], x["FRESERVELINKID"]) into x
-                                                                         select x).ToDictionary((IGrouping<string, DataRow> x) => x.Key, (IGrouping<string, DataRow> x) => x);
-            List<SelectorItemInfo> list3 = new List<SelectorItemInfo>();
-            list3.Add(new SelectorItemInfo("FID"));
-            list3.Add(new SelectorItemInfo("FEntity_FEntryId"));
-            list3.Add(new SelectorItemInfo("FSUPPLYINTERID"));
-            List<SqlParam> list4 = new List<SqlParam>();
-            List<long> list5 = new List<long>();
-            Dictionary<string, HashSet<string>> dictionary2 = new Dictionary<string, HashSet<string>>();
-            for (int num2 = 0; num2 < dictionary.Keys.Count(); num2++)
+                                                                         select x).ToDictionary(x => x.Key, x => x);
+            List<SelectorItemInfo> selectItems = new List<SelectorItemInfo>();
+            selectItems.Add(new SelectorItemInfo("FID"));
+            selectItems.Add(new SelectorItemInfo("FEntity_FEntryId"));
+            selectItems.Add(new SelectorItemInfo("FSUPPLYINTERID"));
+            List<SqlParam> sqlParams = new List<SqlParam>();
+            List<long> linkIds = new List<long>();
+            Dictionary<string, HashSet<string>> linkInventoryIds = new Dictionary<string, HashSet<string>>();
+            for (int keyIndex = 0; keyIndex < rowGroups.Keys.Count(); keyIndex++)
             {
                 // The key is split on '_' with the inventory id as part 0 and the link id as part
                 // 1. This only works while neither id contains an underscore.
-                string[] array2 = dictionary.Keys.ToArray()[num2].Split('_');
+                string[] keyParts = rowGroups.Keys.ToArray()[keyIndex].Split('_');
                 // A link id that does not parse becomes 0. It is still added to the id list and
                 // simply matches no link.
-                long num3 = OtherExtend.ConvertTo(array2[1], 0L);
-                string text = OtherExtend.ConvertTo<string>(array2[0], null);
-                if (!list5.Contains(num3))
+                long linkId = OtherExtend.ConvertTo(keyParts[1], 0L);
+                string inventoryId = OtherExtend.ConvertTo<string>(keyParts[0], null);
+                if (!linkIds.Contains(linkId))
                 {
-                    list5.Add(num3);
+                    linkIds.Add(linkId);
                 }
                 // Maps each reserve link id to the set of inventory ids selected under it. A
                 // single link can be reached from several stock rows.
-                if (!dictionary2.Keys.Contains(array2[1]))
+                if (!linkInventoryIds.Keys.Contains(keyParts[1]))
                 {
-                    dictionary2.Add(array2[1], new HashSet<string>
+                    linkInventoryIds.Add(keyParts[1], new HashSet<string>
                     {
-                        text
+                        inventoryId
                     });
                 }
                 else
                 {
-                    dictionary2[array2[1]].Add(text);
+                    linkInventoryIds[keyParts[1]].Add(inventoryId);
                 }
             }
-            // list5 already holds no duplicates, so Distinct only guards the array passed as a
+            // linkIds already holds no duplicates, so Distinct only guards the array passed as a
             // table parameter.
-            long[] rptIds = list5.Distinct().ToArray();
+            long[] rptIds = linkIds.Distinct().ToArray();
             QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
             queryBuilderParemeter.FormId = "PLN_RESERVELINK";
             // Only link entries whose supply side is on-hand inventory are read, because only
             // those can be released from this report.
             queryBuilderParemeter.FilterClauseWihtKey = string.Format("FSUPPLYFORMID ='{0}'", "STK_Inventory");
-            queryBuilderParemeter.SelectItems = list3;
+            queryBuilderParemeter.SelectItems = selectItems;
             ExtJoinTableDescription extJoinTableDescription = default(ExtJoinTableDescription);
             // The link ids are joined through a table-valued parameter rather than an IN list.
             // This keeps the SQL the same size however many ids are selected.
@@ -302,83 +300,81 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             extJoinTableDescription.TableNameAs = "sp";
             extJoinTableDescription.FieldName = "FId";
             extJoinTableDescription.ScourceKey = "FID";
-            ExtJoinTableDescription item = extJoinTableDescription;
-            queryBuilderParemeter.ExtJoinTables.Add(item);
-            list4.Add(new SqlParam("@spPKValue", KDDbType.udt_inttable, rptIds));
-            DynamicObjectCollection dynamicObjectCollection = QueryServiceHelper.GetDynamicObjectCollection(base.Context, queryBuilderParemeter, list4);
+            queryBuilderParemeter.ExtJoinTables.Add(extJoinTableDescription);
+            sqlParams.Add(new SqlParam("@spPKValue", KDDbType.udt_inttable, rptIds));
+            DynamicObjectCollection dynamicObjectCollection = QueryServiceHelper.GetDynamicObjectCollection(base.Context, queryBuilderParemeter, sqlParams);
             // No matching link means nothing to release. The method returns silently, without the
             // "no reservation" message shown further down.
             if (ListUtils.IsEmpty(dynamicObjectCollection))
             {
                 return;
             }
-            List<DynamicObject> list6 = new List<DynamicObject>();
-            foreach (DynamicObject item2 in dynamicObjectCollection)
+            List<DynamicObject> releaseEntries = new List<DynamicObject>();
+            foreach (DynamicObject linkEntry in dynamicObjectCollection)
             {
-                string text2 = Convert.ToString(item2["FID"]);
+                string linkIdText = Convert.ToString(linkEntry["FID"]);
                 // A link can hold entries for other stock than what was selected. Only entries
                 // whose supply inventory id appears among the selected rows for that link are
                 // released.
-                if (dictionary2.TryGetValue(text2, out HashSet<string> value) && value.Contains(Convert.ToString(item2["FSUPPLYINTERID"])))
+                if (linkInventoryIds.TryGetValue(linkIdText, out HashSet<string> inventoryIds) && inventoryIds.Contains(Convert.ToString(linkEntry["FSUPPLYINTERID"])))
                 {
-                    list6.Add(item2);
+                    releaseEntries.Add(linkEntry);
                 }
             }
-            HashSet<string> hashSet = new HashSet<string>();
-            foreach (DynamicObject item3 in list6)
+            HashSet<string> messagedKeys = new HashSet<string>();
+            foreach (DynamicObject entry in releaseEntries)
             {
                 ReleaseRowInfo releaseRowInfo = new ReleaseRowInfo();
                 releaseRowInfo.FormID = "PLN_RESERVELINK";
-                releaseRowInfo.InterID = Convert.ToString(item3["FID"]);
-                releaseRowInfo.EntryID = Convert.ToString(item3["FEntity_FEntryId"]);
+                releaseRowInfo.InterID = Convert.ToString(entry["FID"]);
+                releaseRowInfo.EntryID = Convert.ToString(entry["FEntity_FEntryId"]);
                 // Entries whose header or entry id is empty or zero are skipped. Rows already
                 // queued are not added again.
-                if (!releaseRowInfo.InterID.Equals("0") && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(releaseRowInfo.InterID) && !releaseRowInfo.EntryID.Equals("0") && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(releaseRowInfo.EntryID) && !list.Contains(releaseRowInfo))
+                if (!releaseRowInfo.InterID.Equals("0") && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(releaseRowInfo.InterID) && !releaseRowInfo.EntryID.Equals("0") && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(releaseRowInfo.EntryID) && !releaseRows.Contains(releaseRowInfo))
                 {
-                    list.Add(releaseRowInfo);
+                    releaseRows.Add(releaseRowInfo);
                     // Rebuilds the grouping key as "{supply inventory id}_{link id}" to find the
                     // report rows behind this entry. These rows are used only for the success
                     // messages.
-                    string text3 = $"{item3["FSUPPLYINTERID"]}_{item3["FID"]}";
-                    dictionary.TryGetValue(text3, out IGrouping<string, DataRow> grouping);
+                    string groupKey = $"{entry["FSUPPLYINTERID"]}_{entry["FID"]}";
+                    rowGroups.TryGetValue(groupKey, out IGrouping<string, DataRow> grouping);
                     // Several entries can map to the same key. The set makes sure each group of
                     // report rows produces its messages once.
-                    if (grouping != null && !hashSet.Contains(text3))
+                    if (grouping != null && !messagedKeys.Contains(groupKey))
                     {
-                        hashSet.Add(text3);
-                        foreach (DataRow item4 in grouping)
+                        messagedKeys.Add(groupKey);
+                        foreach (DataRow reportRow in grouping)
                         {
-                            string text4 = string.Empty;
-                            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(item4["FDEMANDBILLNO"])))
+                            string demandText = string.Empty;
+                            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(reportRow["FDEMANDBILLNO"])))
                             {
                                 // The message text reads demand type + bill number + "/" + entry
                                 // sequence. When there is no demand bill number, only the type
                                 // name is used.
-                                text4 = Convert.ToString(item4["FDEMANDTYPENAME"]) + Convert.ToString(item4["FDEMANDBILLNO"]) + "/" + Convert.ToString(item4["FDEMANDBILLNOENTRYSEQ"]);
+                                demandText = Convert.ToString(reportRow["FDEMANDTYPENAME"]) + Convert.ToString(reportRow["FDEMANDBILLNO"]) + "/" + Convert.ToString(reportRow["FDEMANDBILLNOENTRYSEQ"]);
                             }
                             else
                             {
-                                text4 = Convert.ToString(item4["FDEMANDTYPENAME"]);
+                                demandText = Convert.ToString(reportRow["FDEMANDTYPENAME"]);
                             }
-                            string text5 = ResManager.LoadKDString("物料编码", "0151515153522000012675", SubSystemType.MFG, new object[0]) + Convert.ToString(item4["FMATERIALNUMBER"]);
-                            text4 = text4 + "，" + text5;
+                            string materialText = ResManager.LoadKDString("物料编码", "0151515153522000012675", SubSystemType.MFG) + Convert.ToString(reportRow["FMATERIALNUMBER"]);
+                            demandText = demandText + "，" + materialText;
                             OperateResult operateResult = new OperateResult();
-                            operateResult.Message = string.Format(ResManager.LoadKDString("{0}手工释放预留成功！", "0151515153522000019656", SubSystemType.MFG, new object[0]), text4);
-                            OperateResult item5 = operateResult;
-                            operateResultCollection.Add(item5);
+                            operateResult.Message = string.Format(ResManager.LoadKDString("{0}手工释放预留成功！", "0151515153522000019656", SubSystemType.MFG), demandText);
+                            operateResultCollection.Add(operateResult);
                         }
                     }
                 }
             }
             // Every matched entry was filtered out or duplicated, so the selected stock has
             // nothing to release.
-            if (ListUtils.IsEmpty(list))
+            if (ListUtils.IsEmpty(releaseRows))
             {
-                base.SysReportView.ShowMessage(ResManager.LoadKDString("所选库存没有预留关系，不需释放!", "0151515153522000020933", SubSystemType.MFG, new object[0]));
+                base.SysReportView.ShowMessage(ResManager.LoadKDString("所选库存没有预留关系，不需释放!", "0151515153522000020933", SubSystemType.MFG));
                 return;
             }
             ReserveArgs<ReleaseRowInfo> reserveArgs = new ReserveArgs<ReleaseRowInfo>();
-            reserveArgs.SelectRows = list;
+            reserveArgs.SelectRows = releaseRows;
             ReserveOperationResult reserveOperationResult = ReserveLinkServiceHelper.ReleaseReserveLinkAndCleanLinkLog(base.Context, reserveArgs, OperateOption.Create());
             // Messages, the operation log and the refresh happen only when the service reports
             // success. On failure the user gets no feedback from this method.
@@ -398,22 +394,21 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         /// </summary>
         private void TransApply()
         {
-            Kingdee.BOS.Context context = base.Context;
             BusinessObject businessObject = new BusinessObject();
             businessObject.Id = base.View.BusinessInfo.GetForm().Id;
-            PermissionAuthResult permissionAuthResult = PermissionServiceHelper.FuncPermissionAuth(context, businessObject, "c69b26423c8a4ceeb256d3bffe6e0344");
+            PermissionAuthResult permissionAuthResult = PermissionServiceHelper.FuncPermissionAuth(base.Context, businessObject, "c69b26423c8a4ceeb256d3bffe6e0344");
             if (!permissionAuthResult.Passed)
             {
-                this.View.ShowMessage(ResManager.LoadKDString("您没有“库存预留关系查询”的“调拨计划”权限！", "0151515153522000012673", SubSystemType.MFG, new object[0]));
+                this.View.ShowMessage(ResManager.LoadKDString("您没有“库存预留关系查询”的“调拨计划”权限！", "0151515153522000012673", SubSystemType.MFG));
                 return;
             }
             DataRow[] selectedDataRows = base.SysReportView.SelectedDataRows;
             if (ListUtils.IsEmpty(selectedDataRows))
             {
-                this.View.ShowErrMessage(ResManager.LoadKDString("请选择需要生成直接调拨单的数据！", "0151515153522000012672", SubSystemType.MFG, new object[0]));
+                this.View.ShowErrMessage(ResManager.LoadKDString("请选择需要生成直接调拨单的数据！", "0151515153522000012672", SubSystemType.MFG));
                 return;
             }
-            List<DataRow> list = new List<DataRow>();
+            List<DataRow> detailRows = new List<DataRow>();
             for (int i = 0; i < selectedDataRows.Count(); i++)
             {
                 DataRow dataRow = selectedDataRows[i];
@@ -422,7 +417,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                 // list.
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(dataRow["FSUPPLYTYPENAME"])))
                 {
-                    list.Add(dataRow);
+                    detailRows.Add(dataRow);
                 }
             }
             DynamicFormShowParameter dynamicFormShowParameter = new DynamicFormShowParameter();
@@ -434,7 +429,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             dynamicFormShowParameter.OpenStyle.ShowType = ShowType.MainNewTabPage;
             // The form receives the DataRow objects under the key "TransApplyRow". The receiving
             // form must use the same key.
-            dynamicFormShowParameter.CustomComplexParams.Add("TransApplyRow", list);
+            dynamicFormShowParameter.CustomComplexParams.Add("TransApplyRow", detailRows);
             this.View.ShowForm(dynamicFormShowParameter);
         }
     }
