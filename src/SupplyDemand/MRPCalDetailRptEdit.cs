@@ -26,7 +26,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
         /// <summary>
         /// 需求
         /// </summary>
-        private string damandName = ResManager.LoadKDString("需求", "0151515153522030041081", SubSystemType.MFG);
+        private string demandName = ResManager.LoadKDString("需求", "0151515153522030041081", SubSystemType.MFG);
         #region 处理工具栏事件
         /// <summary>
         /// 操作执行前触发该事件
@@ -93,7 +93,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                 qBillInfo.DstControlEntity = qBillInfo.BillInfo.Entrykey;
                 // A row counts as demand only when FSupplyOrDemand matches the localised word for
                 // demand, ignoring case. Any other text counts as supply.
-                qBillInfo.IsDemand = string.Equals(this.damandName, row.GetValue<string>("FSupplyOrDemand", string.Empty), StringComparison.OrdinalIgnoreCase);
+                qBillInfo.IsDemand = string.Equals(this.demandName, row.GetValue<string>("FSupplyOrDemand", string.Empty), StringComparison.OrdinalIgnoreCase);
                 billInfos.Add(qBillInfo);
             }
             if (!ListUtils.IsEmpty(billInfos))

@@ -54,9 +54,9 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                 var customParams = e.Paramter.GetCustomParameters();
                 // The custom parameter is optional; when absent or the collection is empty,
                 // IsHideMenus keeps its default of false.
-                if (!ListUtils.IsEmpty(customParams) && customParams.TryGetValue("IsHideMenus", out var IsHideMenus_p))
+                if (!ListUtils.IsEmpty(customParams) && customParams.TryGetValue("IsHideMenus", out var isHideMenus))
                 {
-                    this.IsHideMenus = Convert.ToBoolean(IsHideMenus_p);
+                    this.IsHideMenus = Convert.ToBoolean(isHideMenus);
                 }
             }
         }
@@ -130,8 +130,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             listShowParameter.FormId = reportName;
             listShowParameter.ParentPageId = this.View.PageId;
 
-            (listShowParameter as SysReportShowParameter).IsShowFilter = false;
-            (listShowParameter as SysReportShowParameter).IsConnDetail = true;
+            listShowParameter.IsShowFilter = false;
+            listShowParameter.IsConnDetail = true;
             // Modal, so the summary stays blocked until the detail report is closed.
             listShowParameter.OpenStyle.ShowType = ShowType.Modal;
             this.View.ShowForm(listShowParameter);

@@ -41,10 +41,10 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             if (!ObjectUtils.IsNullOrEmpty(this.View.ParentFormView))
             {
                 var customParams = this.View.ParentFormView.OpenParameter.GetCustomParameters();
-                if (!ListUtils.IsEmpty(customParams) && customParams.TryGetValue("ISSIMUMRP", out var _IsSimMrp))
+                if (!ListUtils.IsEmpty(customParams) && customParams.TryGetValue("ISSIMUMRP", out var isSimMrp))
                 {
                     // Only the string "1" turns simulation mode on; any other value leaves it off.
-                    this.IsSimMrp = Convert.ToString(_IsSimMrp).Equals("1");
+                    this.IsSimMrp = Convert.ToString(isSimMrp).Equals("1");
                 }
             }
         }

@@ -72,8 +72,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                     // planning run before showing anything and rebuild it if none exists.
                     if (customParameter.TryGetValue("ComputeId", out object computeId))
                     {
-                        string strCID = Convert.ToString(computeId);
-                        this.CheckRptData(strCID);
+                        this.CheckRptData(Convert.ToString(computeId));
                     }
                 }
             }
@@ -124,8 +123,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
         {
             // The summary is rebuilt only when no summary data exists for this compute id;
             // existing data is never recalculated here.
-            var isExsitSum = MtrlDSDataSumCalcServiceHelper.CheckMtrlDSDataByComputeId(this.Context, computeId);
-            if (!isExsitSum)
+            var isExistSum = MtrlDSDataSumCalcServiceHelper.CheckMtrlDSDataByComputeId(this.Context, computeId);
+            if (!isExistSum)
             {
                 var proxyItem = new TaskProxyItem();
                 var parameters = new List<object>();
@@ -142,12 +141,12 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                 proxyItem.ClassName = "Kingdee.K3.MFG.PLN.App.Core.MtrlDSDataSumCalcService,Kingdee.K3.MFG.PLN.App.Core";
                 proxyItem.MethodName = "Execute";
                 this.View.ShowLoadingForm(proxyItem, null, true,
-                                    action2 =>
+                                    operationResult =>
                                     {
                                         // The view is refreshed only after a successful rebuild
                                         // and only if it still exists, since the user may close
                                         // the report while the task runs.
-                                        if (action2.IsSuccess && !ObjectUtils.IsNullOrEmpty(this.View))
+                                        if (operationResult.IsSuccess && !ObjectUtils.IsNullOrEmpty(this.View))
                                         {
                                             this.View.Refresh();
                                         }
@@ -248,11 +247,9 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
         /// </summary>
         private void ShowReserveQuery()
         {
-            var context = this.Context;
-
             // Permission is checked before the selection, so a user without view rights gets the
             // permission warning even with no rows selected.
-            PermissionAuthResult result = PermissionServiceHelper.FuncPermissionAuth(context,
+            PermissionAuthResult result = PermissionServiceHelper.FuncPermissionAuth(this.Context,
                     new BusinessObject { Id = "PLN_RESERVELINKQUERY" }, "6e44119a58cb4a8e86f6c385e14a17ad");
             if (!result.Passed)
             {
@@ -276,10 +273,10 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             foreach (var row in dataRows)
             {
                 var inputInfo = new ReserveQueryBillInfo();
-                inputInfo.BillInfo.FormID = Convert.ToString(row.GetValue<string>("FDSFORMID", string.Empty));
-                inputInfo.BillInfo.InterID = Convert.ToString(row.GetValue<string>("FDSBILLID", string.Empty));
-                inputInfo.BillInfo.EntryID = Convert.ToString(row.GetValue<string>("FDSBILLENTRYID", string.Empty));
-                inputInfo.BillInfo.Entrykey = Convert.ToString(row.GetValue<string>("FDSBILLENTITYKEY", string.Empty));
+                inputInfo.BillInfo.FormID = row.GetValue<string>("FDSFORMID", string.Empty);
+                inputInfo.BillInfo.InterID = row.GetValue<string>("FDSBILLID", string.Empty);
+                inputInfo.BillInfo.EntryID = row.GetValue<string>("FDSBILLENTRYID", string.Empty);
+                inputInfo.BillInfo.Entrykey = row.GetValue<string>("FDSBILLENTITYKEY", string.Empty);
                 inputInfo.DstControlEntity = inputInfo.BillInfo.Entrykey;
                 // A row counts as demand only when FDSTYPE is "D", compared ignoring case; every
                 // other value, including an empty one, is treated as supply.
@@ -321,10 +318,10 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             foreach (var row in dataRows)
             {
                 var inputInfo = new ReserveQueryBillInfo();
-                inputInfo.BillInfo.FormID = Convert.ToString(row.GetValue<string>("FDSFORMID", string.Empty));
-                inputInfo.BillInfo.InterID = Convert.ToString(row.GetValue<string>("FDSBILLID", string.Empty));
-                inputInfo.BillInfo.EntryID = Convert.ToString(row.GetValue<string>("FDSBILLENTRYID", string.Empty));
-                inputInfo.BillInfo.Entrykey = Convert.ToString(row.GetValue<string>("FDSBILLENTITYKEY", string.Empty));
+                inputInfo.BillInfo.FormID = row.GetValue<string>("FDSFORMID", string.Empty);
+                inputInfo.BillInfo.InterID = row.GetValue<string>("FDSBILLID", string.Empty);
+                inputInfo.BillInfo.EntryID = row.GetValue<string>("FDSBILLENTRYID", string.Empty);
+                inputInfo.BillInfo.Entrykey = row.GetValue<string>("FDSBILLENTITYKEY", string.Empty);
                 inputInfo.DstControlEntity = inputInfo.BillInfo.Entrykey;
                 inputInfo.IsDemand = string.Equals("D", row.GetValue<string>("FDSTYPE", string.Empty),
                                         StringComparison.OrdinalIgnoreCase);

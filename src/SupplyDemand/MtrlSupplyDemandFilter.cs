@@ -194,8 +194,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                         // with another id skip CheckRptData.
                         if (form != null && Convert.ToString(form.Id).EqualsIgnoreCase("PLN_MtrlSupplyDemandFilter"))
                         {
-                            var IsError = CheckRptData();
-                            e.Cancel = IsError;
+                            var isError = CheckRptData();
+                            e.Cancel = isError;
                         }
                         break;
                     }

@@ -54,25 +54,25 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                 // 从上级窗体页面上获取下列参数
                 var customParameters = e.Paramter.GetCustomParameters();
                 // 获取运算Id
-                object orDefault;
+                object computeId;
                 if (!ListUtils.IsEmpty(customParameters)
-                    && customParameters.TryGetValue("ComputeId", out orDefault))
+                    && customParameters.TryGetValue("ComputeId", out computeId))
                 {
-                    ComputeId = Convert.ToString(orDefault);
+                    ComputeId = Convert.ToString(computeId);
                     // Runs during initialization, so stale supply and demand data is recalculated
                     // before the first bind.
                     CheckRptData(ComputeId);
                 }
             }
 
-            Dictionary<string, object> customParameters1 = this.View.OpenParameter.GetCustomParameters();
-            if (!ListUtils.IsEmpty(customParameters1))
+            Dictionary<string, object> openParameters = this.View.OpenParameter.GetCustomParameters();
+            if (!ListUtils.IsEmpty(openParameters))
             {
                 // 是否为来源于模拟MRP 1：是 0：否
-                object orDefault;
-                if (customParameters1.TryGetValue("ISSIMUMRP", out orDefault))
+                object isSimMrp;
+                if (openParameters.TryGetValue("ISSIMUMRP", out isSimMrp))
                 {
-                    IsSimMrp = Convert.ToString(orDefault).Equals("1");
+                    IsSimMrp = Convert.ToString(isSimMrp).Equals("1");
                 }
             }
         }
@@ -85,8 +85,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
         {
             // A false result means the data for this compute id must be rebuilt; when it is true
             // no background task is started.
-            var isSuccess = MtrlDSDataSumCalcServiceHelper.CheckMtrlDSDataByComputeId(this.Context, computeId);
-            if(!isSuccess)
+            var isExistSum = MtrlDSDataSumCalcServiceHelper.CheckMtrlDSDataByComputeId(this.Context, computeId);
+            if(!isExistSum)
             {
                 TaskProxyItem taskProxyItem = new TaskProxyItem();
                 List<object> objList = new List<object>();
@@ -104,9 +104,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                 taskProxyItem.MethodName = "Execute";
 
                 // 带加载界面调用异步任务
-                FormUtils.ShowLoadingForm(this.View, taskProxyItem, null, false, (action2) =>
+                FormUtils.ShowLoadingForm(this.View, taskProxyItem, null, false, (operationResult) =>
                 {
-                    var operationResult = action2;
                     // A failed result leaves the report unrefreshed and shows nothing more here.
                     if (operationResult.IsSuccess)
                     {
@@ -187,10 +186,10 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             // Only the FSubstitutedQty column is touched; other columns keep the base formatting.
             if (dataRow == null || !string.Equals("FSubstitutedQty", args.Header.FieldName))
                 return;
-            decimal num = dataRow.GetValue<decimal>("FSubstitutedQty", new decimal(0));
+            decimal substitutedQty = dataRow.GetValue<decimal>("FSubstitutedQty", 0m);
             // A negative substituted quantity is shown as a blank cell. Zero and positive values
             // still display.
-            if (num < new decimal(0))
+            if (substitutedQty < 0m)
                 args.FormateValue = string.Empty;
         }
 
@@ -210,9 +209,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             // With no current row in FList, nothing opens and no message is shown.
             if (this.Model.GetEntryCurrentRowIndex("FList") < 0)
                 return;
-            Context context = this.View.Context;
             if (
-                !PermissionServiceHelper.FuncPermissionAuth(context,
+                !PermissionServiceHelper.FuncPermissionAuth(this.View.Context,
                     new BusinessObject() { Id = strReportFormId }, "6e44119a58cb4a8e86f6c385e14a17ad").Passed)
             {
                 FormMetadata metaData =
@@ -220,7 +218,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                 // The form name in the warning comes from the target report's metadata, which is
                 // loaded only when permission is denied.
                 this.View.ShowWarnningMessage(string.Format(
-                    ResManager.LoadKDString("您没有“{0}”的“查看”权限！", "015099000012670", SubSystemType.MFG, new object[0]),
+                    ResManager.LoadKDString("您没有“{0}”的“查看”权限！", "015099000012670", SubSystemType.MFG),
                     metaData.BusinessInfo.GetForm().Name));
             }
             else

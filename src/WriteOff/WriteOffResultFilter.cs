@@ -22,9 +22,9 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.WriteOff
             base.OnLoad(e);
             // The profile value is stored as an int; any nonzero value turns on multi-org
             // write-off and this filter is refused.
-            bool _isMultiWriteOff = Convert.ToBoolean(
+            bool isMultiWriteOff = Convert.ToBoolean(
                 MFGServiceHelper.GetSystemProfile<int>(this.Context, 0L, "MFG_PLNParam", "IsEnableMultiOrgWriteOff", 0));
-            if (_isMultiWriteOff)
+            if (isMultiWriteOff)
             {
                 // 关闭当前表单和父表单
                 this.View.ParentFormView.ParentFormView.ShowErrMessage(ResManager.LoadKDString("已经启用多组织冲销，请使用多组织预测冲销功能！", "015099000019691", SubSystemType.MFG));
