@@ -249,9 +249,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                             taskProxyItem.ClassName = "Kingdee.K3.MFG.PLN.App.Core.MtrlDSDataSumCalcService,Kingdee.K3.MFG.PLN.App.Core";
                             taskProxyItem.MethodName = "Execute";
                             FormUtils.ShowLoadingForm(this.View, taskProxyItem, null, false,
-                                delegate(IOperationResult actionInner)
+                                delegate(IOperationResult result)
                                 {
-                                    IOperationResult result = actionInner;                                    
                                     if (result.IsSuccess)
                                     {
                                         this.View.ShowMessage(ResManager.LoadKDString("汇总供需明细成功！", "015098000012526", SubSystemType.MFG), MessageBoxType.Notice);
@@ -304,8 +303,8 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             #region 供/库存射组织设置
             // The permission list is replaced by the organizations actually offered, which are
             // permitted and have function 103.
-            ComboFieldEditor sbillFieldEidt = this.View.GetFieldEditor<ComboFieldEditor>("FStockOrgId", 0);
-            sbillFieldEidt.SetComboItems(lstOrg);
+            ComboFieldEditor stockOrgEditor = this.View.GetFieldEditor<ComboFieldEditor>("FStockOrgId", 0);
+            stockOrgEditor.SetComboItems(lstOrg);
 
             // 当前登录组织默认选中
             lstStkOrg = new List<long>();
@@ -393,14 +392,14 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
 
             DynamicObjectCollection lstOrg = QueryServiceHelper.GetDynamicObjectCollection(this.Context, upperParam);
 
-            foreach (DynamicObject drowOperation in lstOrg)
+            foreach (DynamicObject drowOrg in lstOrg)
             {
                 EnumItem itemOrg = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
-                itemOrg.EnumId = Convert.ToString(drowOperation["FORGID"]);
-                itemOrg.Value = Convert.ToString(drowOperation["FORGID"]);
+                itemOrg.EnumId = Convert.ToString(drowOrg["FORGID"]);
+                itemOrg.Value = Convert.ToString(drowOrg["FORGID"]);
                 // This direct cast assumes FORGID comes back as a long; any other type throws.
-                long internalOrgId = (long)drowOperation["FORGID"];
-                string strOrgValue = Convert.ToString(drowOperation["FNUMBER"]) + " " + Convert.ToString(drowOperation["FName"]);
+                long internalOrgId = (long)drowOrg["FORGID"];
+                string strOrgValue = Convert.ToString(drowOrg["FNUMBER"]) + " " + Convert.ToString(drowOrg["FName"]);
                 itemOrg.Caption = new LocaleValue(strOrgValue, this.Context.UserLocale.LCID); 
                 lstAvailableOrg.Add(itemOrg);
                 // 添加到对应的字典表
@@ -488,24 +487,24 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
 
             QueryBuilderParemeter upperParam = new QueryBuilderParemeter
             { FormId = "BOS_ObjectType", SelectItems = fieldKeys, FilterClauseWihtKey = filter };
-            DynamicObjectCollection lstOperation = QueryServiceHelper.GetDynamicObjectCollection(this.Context, upperParam);
+            DynamicObjectCollection lstObjectType = QueryServiceHelper.GetDynamicObjectCollection(this.Context, upperParam);
             List<string> valList = new List<string>();
-            foreach (DynamicObject drowOperation in lstOperation)
+            foreach (DynamicObject drowObjectType in lstObjectType)
             {
-                EnumItem itemOrg = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
-                itemOrg.EnumId = Convert.ToString(drowOperation["FID"]);
-                itemOrg.Value = Convert.ToString(drowOperation["FID"]);
+                EnumItem itemDemandType = new EnumItem(new DynamicObject(EnumItem.EnumItemType));
+                itemDemandType.EnumId = Convert.ToString(drowObjectType["FID"]);
+                itemDemandType.Value = Convert.ToString(drowObjectType["FID"]);
                 // The inventory form gets a fixed caption in place of its own name.
-                if (itemOrg.EnumId.EqualsIgnoreCase("STK_Inventory"))
+                if (itemDemandType.EnumId.EqualsIgnoreCase("STK_Inventory"))
                 {
-                    itemOrg.Caption = new LocaleValue(ResManager.LoadKDString("手工锁库", "015099000019760", SubSystemType.MFG), this.Context.UserLocale.LCID);
+                    itemDemandType.Caption = new LocaleValue(ResManager.LoadKDString("手工锁库", "015099000019760", SubSystemType.MFG), this.Context.UserLocale.LCID);
                 }
                 else
                 {
-                    itemOrg.Caption = new LocaleValue(Convert.ToString(drowOperation["FNAME"]), this.Context.UserLocale.LCID);
+                    itemDemandType.Caption = new LocaleValue(Convert.ToString(drowObjectType["FNAME"]), this.Context.UserLocale.LCID);
                 }
-                demandTypeLst.Add(itemOrg);
-                valList.Add(itemOrg.Value);
+                demandTypeLst.Add(itemDemandType);
+                valList.Add(itemDemandType.Value);
             }
             // Items are loaded before the default value is set, so that every value exists among
             // the options.

@@ -42,17 +42,17 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         public override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            string value = MFGBillUtil.GetValue<string>(this.Model, "FMrpBillNo", -1, string.Empty, null);
-            if (string.IsNullOrWhiteSpace(value))
+            string mrpBillNo = MFGBillUtil.GetValue<string>(this.Model, "FMrpBillNo", -1, string.Empty, null);
+            if (string.IsNullOrWhiteSpace(mrpBillNo))
             {
                 // With no bill number saved, the latest MRP result is used. Only the first pair is
                 // taken: its key is the compute id and its value is the bill number.
                 Dictionary<string, string> latestMrpResultId = MrpComputeServiceHelper.GetLatestMrpResultId(this.View.Context);
                 // An empty result leaves both fields as they are, so the user must pick a run by
                 // hand.
-                if (!ListUtils.IsEmpty<KeyValuePair<string, string>>(latestMrpResultId))
+                if (!ListUtils.IsEmpty(latestMrpResultId))
                 {
-                    KeyValuePair<string, string> keyValuePair = latestMrpResultId.FirstOrDefault<KeyValuePair<string, string>>();
+                    KeyValuePair<string, string> keyValuePair = latestMrpResultId.FirstOrDefault();
                     this.Model.SetValue("FMrpBillNo", keyValuePair.Value);
                     this.Model.SetValue("FComputeId", keyValuePair.Key);
                 }
@@ -77,8 +77,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         public override void BeforeF7Select(BeforeF7SelectEventArgs e)
         {
             base.BeforeF7Select(e);
-            string fieldKey = e.FieldKey;
-            switch (fieldKey)
+            switch (e.FieldKey)
             {
                 case "FForeBill":
                 case "FEndForeBill":
@@ -103,34 +102,31 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         /// </summary>
         private void SetComputeId(Kingdee.BOS.Core.DependencyRules.BOSActionExecuteContext obj)
         {
-            string text = string.Empty;
-            string value = MFGBillUtil.GetValue<string>(this.Model, "FMrpBillNo", -1, null, null);
-            if (!string.IsNullOrWhiteSpace(value))
+            string computeId = string.Empty;
+            string mrpBillNo = MFGBillUtil.GetValue<string>(this.Model, "FMrpBillNo", -1, null, null);
+            if (!string.IsNullOrWhiteSpace(mrpBillNo))
             {
-                text = MrpComputeServiceHelper.GetMrpComputeIdByBillNo(this.View.Context, value);
+                computeId = MrpComputeServiceHelper.GetMrpComputeIdByBillNo(this.View.Context, mrpBillNo);
             }
-            this.Model.SetValue("FComputeId", text);
+            this.Model.SetValue("FComputeId", computeId);
         }
 
         private string GetSearchOrgFilter()
         {
-            string result = string.Empty;
-            Context context = base.Context;
             BusinessObject businessObject = new BusinessObject();
             
             businessObject.Id = "PLN_MtrlSubSuggestionRpt";
             // The organisations are those where the user holds this permission item on the
             // report's business object. The same item is passed to the bill pickers below.
-            List<long> permissionOrg =PermissionServiceHelper.GetPermissionOrg(context, businessObject, "6e44119a58cb4a8e86f6c385e14a17ad");
-            if (ListUtils.IsEmpty<long>(permissionOrg))
+            List<long> permissionOrg =PermissionServiceHelper.GetPermissionOrg(base.Context, businessObject, "6e44119a58cb4a8e86f6c385e14a17ad");
+            if (ListUtils.IsEmpty(permissionOrg))
             {
                 // No permitted organisation gives a filter that matches nothing, so the picker
                 // shows an empty list instead of every organisation.
                 return " 1=0 ";
             }
             // Example: permitted orgs 100 and 101 give " FOrgId IN (100,101) ".
-            result = string.Format(" FOrgId IN ({0}) ", string.Join<long>(",", permissionOrg));
-            return result;
+            return string.Format(" FOrgId IN ({0}) ", string.Join<long>(",", permissionOrg));
         }
 
         /// <summary>
@@ -140,7 +136,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         /// </summary>
         private void ShowBills(string fieldKey, string mainOrgKey, string formId)
         {
-            DynamicObjectCollection value = MFGBillUtil.GetValue<DynamicObjectCollection>(this.View.Model, "FSearchOrg", -1, null, null);
+            DynamicObjectCollection searchOrgs = MFGBillUtil.GetValue<DynamicObjectCollection>(this.View.Model, "FSearchOrg", -1, null, null);
             ListSelBillShowParameter listSelBillShowParameter = new ListSelBillShowParameter();
             listSelBillShowParameter.FormId = formId;
             listSelBillShowParameter.PermissionItemId = "6e44119a58cb4a8e86f6c385e14a17ad";
@@ -151,20 +147,20 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
             listSelBillShowParameter.IsLookUp = true;
             // Document status 'C' and cancel status 'A' limit the list to approved, not-cancelled
             // bills.
-            string text = " FDocumentStatus = 'C' AND FCancelStatus = 'A' ";
+            string filter = " FDocumentStatus = 'C' AND FCancelStatus = 'A' ";
             // With no search organisation chosen, no organisation clause is added, and bills of
             // every organisation pass this filter.
-            if (!ListUtils.IsEmpty<DynamicObject>(value))
+            if (!ListUtils.IsEmpty(searchOrgs))
             {
-                IEnumerable<long> values = from o in value
+                IEnumerable<long> orgIds = from o in searchOrgs
                                            select Convert.ToInt64(o["SearchOrg_Id"]);
-                text += string.Format(" AND {0} IN ({1})", mainOrgKey, string.Join<long>(",", values));
+                filter += string.Format(" AND {0} IN ({1})", mainOrgKey, string.Join<long>(",", orgIds));
             }
             if (this.View.ParentFormView != null)
             {
                 listSelBillShowParameter.CustomParams.Add("ListBillFormId", ViewUtils.GetFormId(this.View.ParentFormView));
             }
-            listSelBillShowParameter.ListFilterParameter.Filter = text;
+            listSelBillShowParameter.ListFilterParameter.Filter = filter;
             this.View.ShowForm(listSelBillShowParameter, delegate (FormResult result)
             {
                 object returnData = result.ReturnData;
@@ -175,7 +171,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                     // old value.
                     if (listSelectedRowCollection.Count > 0)
                     {
-                        this.View.Model.SetValue(fieldKey, listSelectedRowCollection.FirstOrDefault<ListSelectedRow>().BillNo);
+                        this.View.Model.SetValue(fieldKey, listSelectedRowCollection.FirstOrDefault().BillNo);
                     }
                 }
             });
