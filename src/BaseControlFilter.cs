@@ -25,6 +25,7 @@ using Kingdee.K3.Core.MFG.Common;
 using Kingdee.K3.Core.MFG.Utils;
 using Kingdee.K3.MFG.ServiceHelper;
 using Kingdee.K3.MFG.ServiceHelper.PLN;
+using Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand.CommonFunc;
 
 namespace Kingdee.K3.MFG.PLN.Report.PlugIn
 {
@@ -115,7 +116,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
         /// <param name="computeNoKey"></param>
         /// <param name="computeIdKey"></param>
         /// <returns></returns>
-        protected virtual void ShowMrpBilllist(string computeNoKey, string computeIdKey)
+        protected virtual void ShowMrpBillList(string computeNoKey, string computeIdKey)
         {
             // Only finished, non-simulated runs with a plan schema can be picked.
             string strBillStatus = " FStatus='3' AND FPlanSchemaId>0 AND FIsSimCal='0' ";   // 已审核 + 已完成 + 非模拟运算
@@ -126,7 +127,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                 showParam.ListFilterParameter.Filter = strBillStatus;
             }
             // The list opens as a single-select lookup, not restricted by organization isolation.
-            showParam.ListType = 3;
+            showParam.ListType = (int)ShowListType.Bill;
             showParam.IsShowApproved = false;
             showParam.IsShowUsed = false;
             showParam.MultiSelect = false;

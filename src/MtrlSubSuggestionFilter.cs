@@ -91,7 +91,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn
                     e.ListFilterParameter.Filter = GetSearchOrgFilter();
                     break;
                 case "FMrpBillNo":
-                    this.ShowMrpBilllist("FMrpBillNo", "FComputeId");
+                    this.ShowMrpBillList("FMrpBillNo", "FComputeId");
                     break;
             }
         }

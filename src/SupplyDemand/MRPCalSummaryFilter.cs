@@ -121,7 +121,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                     break;
                 // MRP计划号
                 case "FMrpBillNo":
-                    ShowMrpBilllist("FMrpBillNo", "FComputeId");
+                    ShowMrpBillList("FMrpBillNo", "FComputeId");
                     break;
                 case "FPlannerID":
                 case "FPurchaserId":

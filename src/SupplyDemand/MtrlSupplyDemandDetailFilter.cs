@@ -16,6 +16,7 @@ using Kingdee.K3.Core.MFG.Utils;
 using Kingdee.K3.MFG.ServiceHelper.PLN;
 using Kingdee.K3.MFG.ServiceHelper;
 using Kingdee.BOS.Core.CommonFilter;
+using Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand.CommonFunc;
 
 namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
 {
@@ -135,7 +136,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                 case "FMrpBillNo":
                     // The standard lookup is replaced by a custom MRP bill list that respects
                     // simulation mode.
-                    ShowMrpBilllist("FMrpBillNo", "FComputeId");
+                    ShowMrpBillList("FMrpBillNo", "FComputeId");
                     break;
             }
         }
@@ -217,7 +218,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
         /// </summary>
         /// <param name="computeNoKey"></param>
         /// <param name="computeIdKey"></param>
-        protected override void ShowMrpBilllist(String computeNoKey, String computeIdKey)
+        protected override void ShowMrpBillList(String computeNoKey, String computeIdKey)
         {
             // Simulated and regular runs are kept apart: the list shows only rows whose FIsSimCal
             // matches IsSimMrp.
@@ -230,7 +231,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             {
                 listShowParameter.ListFilterParameter.Filter = strFilter;
             }
-            listShowParameter.ListType = 3;
+            listShowParameter.ListType = (int)ShowListType.Bill;
             listShowParameter.IsShowApproved = false;
             listShowParameter.IsShowUsed = false;
             // Single select, because one run fills both the bill number and compute id fields.

@@ -111,7 +111,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                     {
                         // The run number field opens a custom bill list instead of the default
                         // lookup, so number and id are set together.
-                        this.ShowMrpBilllist("FMrpBillNo", "FComputeId");
+                        this.ShowMrpBillList("FMrpBillNo", "FComputeId");
                     }
                     break;
             }
@@ -168,7 +168,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
             this.Model.SetValue("FComputeId", computeId);
         }
 
-        protected override void ShowMrpBilllist(string computeNoKey, string computeIdKey)
+        protected override void ShowMrpBillList(string computeNoKey, string computeIdKey)
         {
             // The list shows only runs whose FStatus is '3' and whose plan schema id is above
             // zero, and only simulated or only normal runs to match the current mode.

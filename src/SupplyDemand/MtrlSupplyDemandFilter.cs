@@ -156,7 +156,7 @@ namespace Kingdee.K3.MFG.PLN.Report.PlugIn.SupplyDemand
                     break;
                 case "FMrpBillNo":
                     {
-                        this.ShowMrpBilllist("FMrpBillNo", "FComputeId");
+                        this.ShowMrpBillList("FMrpBillNo", "FComputeId");
                     }
                     break;
                 case "FMaterialBegin":
