@@ -10,7 +10,7 @@ using Xunit;
 namespace PlanningReports.Tests
 {
     /// <summary>
-    /// The rules, branches and error paths that the filter jobs rest on.
+    /// The rules, branches and error paths that the filters rest on.
     /// </summary>
     public class FilterRuleTests : Scenario
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace PlanningReports.Tests
 {
     /// <summary>
-    /// The rules, branches and error paths that the report jobs rest on.
+    /// The rules, branches and error paths that the reports rest on.
     /// </summary>
     public class ReportRuleTests : Scenario
     {

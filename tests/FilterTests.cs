@@ -12,12 +12,12 @@ using Xunit;
 namespace PlanningReports.Tests
 {
     /// <summary>
-    /// The filter jobs F1-F14: each filter opened as its report's child, the user acting on it.
+    /// Each filter opened as its report's child, the user acting on it.
     /// </summary>
-    public class FilterJobTests : Scenario
+    public class FilterTests : Scenario
     {
         [Fact]
-        public void F1_InventoryReserveFilterOffersPermittedStockOrganisationsAndDemandTypes()
+        public void InventoryReserveFilterOffersPermittedStockOrganisationsAndDemandTypes()
         {
             Grant("PLN_InvReserveAnalyzeRpt", ViewItem, 100);
             Grant("PLN_InvReserveAnalyzeRpt", ViewItem, 101);
@@ -37,7 +37,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void F2_NeedTransOnlyRemovesAndRestoresTheAvailableQuantityColumns()
+        public void NeedTransOnlyRemovesAndRestoresTheAvailableQuantityColumns()
         {
             FilterView filter = OpenFilter("PLN_InvReserveAnalyzeRpt", null, new Dictionary<string, object> { { "FNeedTransOnly", true } });
             var columns = ((FilterModel)filter.Model).ColumnObject;
@@ -53,7 +53,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void F3_MaterialAndLotPickersAreLimitedToTheChosenStockOrganisations()
+        public void MaterialAndLotPickersAreLimitedToTheChosenStockOrganisations()
         {
             FilterView filter = OpenFilter("PLN_InvReserveAnalyzeRpt");
             filter.SetValue("FStockOrgId", "100,101");
@@ -78,7 +78,7 @@ namespace PlanningReports.Tests
         [InlineData("PLN_WriteOffResultRpt", "FDeliveryStartDate", "FDeliveryEndDate", "要货日期范围截止日期不能小于起始日期。")]
         [InlineData("PLN_WriteOffResultRpt", "FFoBeginStartDate", "FFoBeginEndDate", "预测开始日期范围截止日期不能小于起始日期。")]
         [InlineData("PLN_WriteOffResultRpt", "FFoEndStartDate", "FFoEndEndDate", "预测结束日期范围截止日期不能小于起始日期。")]
-        public void F4_OkRefusesAnEndDateBeforeItsStartDate(string reportId, string startKey, string endKey, string error)
+        public void OkRefusesAnEndDateBeforeItsStartDate(string reportId, string startKey, string endKey, string error)
         {
             FilterView filter = OpenFilter(reportId);
             filter.SetValue(startKey, new DateTime(2026, 12, 10));
@@ -100,7 +100,7 @@ namespace PlanningReports.Tests
         [InlineData("PLN_MtrlSupplyDemandDetailRpt")]
         [InlineData("PLN_MtrlSupplyDemandExpRpt")]
         [InlineData("PLN_MRPCalSummaryRpt")]
-        public void F5_FilterDefaultsToTheNewestFinishedRunAndKeepsARestoredOne(string reportId)
+        public void FilterDefaultsToTheNewestFinishedRunAndKeepsARestoredOne(string reportId)
         {
             FilterView filter = OpenFilter(reportId);
             FilterView restored = OpenFilter(reportId, null, new Dictionary<string, object> { { "FMrpBillNo", "MRP000011" }, { "FComputeId", "c-11" } });
@@ -113,7 +113,7 @@ namespace PlanningReports.Tests
         [InlineData("PLN_MtrlSupplyDemandRpt")]
         [InlineData("PLN_MtrlSupplyDemandDetailRpt")]
         [InlineData("PLN_MtrlSupplyDemandExpRpt")]
-        public void F6_RunPickerListsFinishedPlannedRunsAndSetsNumberAndIdTogether(string reportId)
+        public void RunPickerListsFinishedPlannedRunsAndSetsNumberAndIdTogether(string reportId)
         {
             FilterView filter = OpenFilter(reportId);
             filter.OpenPicker("FMrpBillNo");
@@ -133,7 +133,7 @@ namespace PlanningReports.Tests
         [InlineData("PLN_MtrlSupplyDemandRpt", "value", "0")]
         [InlineData("PLN_MtrlSubSuggestionRpt", "value", null)]
         [InlineData("PLN_MtrlSupplyDemandExpRpt", "typed", null)]
-        public void F7_BillNumberKeepsTheComputeIdInStep(string reportId, string action, string mpsStrategy)
+        public void BillNumberKeepsTheComputeIdInStep(string reportId, string action, string mpsStrategy)
         {
             FilterView filter = OpenFilter(reportId);
             Action<string> enter = billNo =>
@@ -157,7 +157,7 @@ namespace PlanningReports.Tests
         [InlineData("PLN_MtrlSupplyDemandDetailRpt")]
         [InlineData("PLN_MRPCalSummaryRpt")]
         [InlineData("PLN_MRPCalDetailRpt")]
-        public void F8_OrganisationPickersAreLimitedToTheUsersOrganisations(string reportId)
+        public void OrganisationPickersAreLimitedToTheUsersOrganisations(string reportId)
         {
             Sql("INSERT INTO T_BAS_SYSPROFILE VALUES (0, 'BOS', 'IsEnabledForbidOrgQuery', '1')");
             FilterView filter = OpenFilter(reportId);
@@ -182,7 +182,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void F9_SubstituteFilterLimitsOrganisationsAndListsApprovedBillsOfThem()
+        public void SubstituteFilterLimitsOrganisationsAndListsApprovedBillsOfThem()
         {
             Grant("PLN_MtrlSubSuggestionRpt", ViewItem, 100);
             Grant("PLN_MtrlSubSuggestionRpt", ViewItem, 101);
@@ -201,7 +201,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void F10_OkOnUncollectedDataCollectsItOnYesAndShowsTheReport()
+        public void OkOnUncollectedDataCollectsItOnYesAndShowsTheReport()
         {
             FilterView filter = OpenFilter("PLN_MtrlSupplyDemandRpt");
             filter.ClickButton("FBTNOK");
@@ -220,7 +220,7 @@ namespace PlanningReports.Tests
         [Theory]
         [InlineData("PLN_MRPCalSummaryRpt")]
         [InlineData("PLN_MRPCalDetailRpt")]
-        public void F11_PlannerAndPurchaserPickersAreMultiSelectWithoutIsolation(string reportId)
+        public void PlannerAndPurchaserPickersAreMultiSelectWithoutIsolation(string reportId)
         {
             Sql("INSERT INTO T_BAS_SYSPROFILE VALUES (0, 'BOS', 'IsEnabledForbidOrgQuery', '1')");
             FilterView filter = OpenFilter(reportId);
@@ -235,7 +235,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void F12_SimulationModeListsSimulatedRunsOnlyAndNeedsARunForExceptions()
+        public void SimulationModeListsSimulatedRunsOnlyAndNeedsARunForExceptions()
         {
             var simulation = new Dictionary<string, object> { { "ISSIMUMRP", "1" } };
             FilterView detail = OpenFilter("PLN_MtrlSupplyDemandDetailRpt", simulation);
@@ -251,7 +251,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void F13_ExceptionFilterLeavesOutRequirementOrdersAndLocksTheOrganisation()
+        public void ExceptionFilterLeavesOutRequirementOrdersAndLocksTheOrganisation()
         {
             FilterView filter = OpenFilter("PLN_MtrlSupplyDemandExpRpt");
 
@@ -261,7 +261,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void F14_WriteOffFilterListsTheQueryOrganisationsUncancelledBills()
+        public void WriteOffFilterListsTheQueryOrganisationsUncancelledBills()
         {
             Sql("INSERT INTO SAL_SaleOrder VALUES (1, 11, 'SO001', 100, 'C', 'A'), (2, 21, 'SO002', 100, 'Z', 'A'), (3, 31, 'SO003', 100, 'C', 'B'), (4, 41, 'SO004', 101, 'C', 'A')");
             FilterView filter = OpenFilter("PLN_WriteOffResultRpt");

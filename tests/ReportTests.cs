@@ -13,13 +13,13 @@ using Xunit;
 namespace PlanningReports.Tests
 {
     /// <summary>
-    /// The report jobs R1-R9: each report opened through its filter, or by the form that embeds
+    /// Each report opened through its filter, or by the form that embeds
     /// it, on the rows of its table; the user acting on its grid.
     /// </summary>
-    public class ReportJobTests : Scenario
+    public class ReportTests : Scenario
     {
         [Fact]
-        public void R1_InventoryReserveReportColoursOnHandRowsBlueAndAllowsMultiSelect()
+        public void InventoryReserveReportColoursOnHandRowsBlueAndAllowsMultiSelect()
         {
             ReportView report = ShowReport("PLN_InvReserveAnalyzeRpt");
 
@@ -30,7 +30,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R2_ReleaseFreesTheReservationsUnderTheSelectedStock()
+        public void ReleaseFreesTheReservationsUnderTheSelectedStock()
         {
             SeedReserves();
             Grant("PLN_InvReserveAnalyzeRpt", ReserveItem);
@@ -48,7 +48,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R3_TransferPlanOpensWithTheSelectedDetailRows()
+        public void TransferPlanOpensWithTheSelectedDetailRows()
         {
             SeedReserves();
             Grant("PLN_InvReserveAnalyzeRpt", ReserveItem);
@@ -64,7 +64,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R4_BillNumberCellsOpenTheDemandAndTheSourceBill()
+        public void BillNumberCellsOpenTheDemandAndTheSourceBill()
         {
             SeedReserves();
             Grant("SAL_SaleOrder");
@@ -78,7 +78,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R5_SubstituteReportColoursSubstituteMaterialsBlue()
+        public void SubstituteReportColoursSubstituteMaterialsBlue()
         {
             ReportView report = ShowReport("PLN_MtrlSubSuggestionRpt");
 
@@ -88,7 +88,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R6_MrpDetailLinksStockRowsToInventoryAndQueriesReservations()
+        public void MrpDetailLinksStockRowsToInventoryAndQueriesReservations()
         {
             Grant("STK_Inventory");
             Sql("INSERT INTO PLN_MRPCalDetailRpt VALUES ('M-001', 'STK_Inventory', 'INV1', 0, '供应'), ('M-002', 'PRD_MO', 'MO1', 11, '需求'), ('M-002', 'PRD_MO', 'MO1', 11, '需求')");
@@ -114,7 +114,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R7_MrpSummaryFromAPlanOrderHidesItsMenusAndOpensTheDayDetail()
+        public void MrpSummaryFromAPlanOrderHidesItsMenusAndOpensTheDayDetail()
         {
             Sql("INSERT INTO PLN_MRPCalSummaryRpt VALUES ('M-001', 'Bearing', '6204')");
             FormView planOrder = Console.Open("PLN_PLANORDER");
@@ -132,7 +132,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R8_SupplyDemandDetailCollectsItsRunAndQueriesReservations()
+        public void SupplyDemandDetailCollectsItsRunAndQueriesReservations()
         {
             Grant("PLN_RESERVELINKQUERY");
             Grant("STK_Inventory");
@@ -161,7 +161,7 @@ namespace PlanningReports.Tests
         }
 
         [Fact]
-        public void R9_SupplyDemandSummaryOpensItsDetailReportsWithTheRun()
+        public void SupplyDemandSummaryOpensItsDetailReportsWithTheRun()
         {
             Grant("PLN_MtrlSupplyDemandDetailRpt");
             Grant("PLN_MtrlSupplyDemandExpRpt");
